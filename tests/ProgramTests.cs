@@ -195,6 +195,18 @@ namespace Nexus.Tests
         }
 
         [Fact]
+        public void ElevatedRelaunch_WithOneDnsServer_SetsThatServerAlone()
+        {
+            NetworkAdapterConfiguration config = Static();
+            config.DNS2 = "";
+
+            Program.Main(CommandLine(ConfigChanger.EncodeParams(config, Wireless)));
+
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(WirelessKey))
+                Assert.Equal("203.0.113.53", key.GetValue("NameServer"));
+        }
+
+        [Fact]
         public void Options_OneWindowAddsEditsAndDeletesProfiles_SavingEachChange()
         {
             UseProfiles();
@@ -282,6 +294,18 @@ namespace Nexus.Tests
                     Assert.False(IsCurrent(form, Wireless, "Biuro"));
                 }
             }
+        }
+
+        [Fact]
+        public void CheckIfCurrentConfig_WithOnlyDns2Filled_ComparesThatServer()
+        {
+            NetworkAdapterConfiguration config = Static();
+            config.DNS1 = "";
+            UseProfiles(config);
+            ConfigChanger.ChangeConfig(Wireless, config);
+
+            using (MainForm form = new MainForm())
+                Assert.True(IsCurrent(form, Wireless, "Biuro"));
         }
 
         [Fact]

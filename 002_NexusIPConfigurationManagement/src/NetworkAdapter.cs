@@ -106,6 +106,8 @@ namespace Nexus.IPConfiguration.Management
                 throw new ArgumentNullException("settingID");
             }
 
+            // Cleared first, so an adapter that has vanished since the last load is not found below.
+            adapter = null;
             ManagementClass networkAdapterConfig = new ManagementClass("Win32_NetworkAdapterConfiguration");
             foreach (ManagementObject networkAdapter in networkAdapterConfig.GetInstances())
             {
@@ -126,8 +128,6 @@ namespace Nexus.IPConfiguration.Management
                 }
             }
 
-            // adapter still holds the previous instance when called from Refresh, so a vanished
-            // adapter is not detected here.
             if (adapter == null)
             {
                 throw new ArgumentException("Cannot find network adapter with given caption");

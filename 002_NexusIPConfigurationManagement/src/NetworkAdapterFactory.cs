@@ -64,9 +64,7 @@ namespace Nexus.IPConfiguration.Management
                     // silently and the list may be shorter than the captions list.
                     try
                     {
-                        // ipOnly is not forwarded, so with ipOnly false the constructor's default
-                        // still rejects adapters without IP and they are dropped.
-                        networkAdaptersList.Add(new NetworkAdapter(networkAdapter["Caption"] as string));
+                        networkAdaptersList.Add(new NetworkAdapter(networkAdapter["Caption"] as string, ipOnly));
                     }
                     catch
                     { }

@@ -78,8 +78,7 @@ namespace Nexus.IPConfiguration.Management
         }
 
         /// <summary>
-        /// Returns null when the proxy is disabled, not an object with UseProxy false; UseProxy is
-        /// never filled in.
+        /// Returns null when the proxy is disabled, not an object with UseProxy false.
         /// </summary>
         public static ProxyConfig GetCurrentProxyConfig()
         {
@@ -101,6 +100,7 @@ namespace Nexus.IPConfiguration.Management
                     proxyConfig.Port = int.Parse(serverConfigParams[1]);
                     proxyConfig.ProxyAddress = serverConfigParams[0];
                     proxyConfig.ProxyOverride = internetSettings.GetValue("ProxyOverride") as string;
+                    proxyConfig.UseProxy = true;
                 }
                 else
                 {

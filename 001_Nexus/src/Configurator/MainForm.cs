@@ -182,9 +182,8 @@ namespace Configurator
                         dnsResult = false;
                     else
                     {
-                        // With one server filled in, DNS1 is compared against the first server
-                        // even when only DNS2 was the one set.
-                        if (addrCount > 0 && addrCount < 2 && config.DNS1 != networkAdapter.DNSServers[0])
+                        // With one server filled in, that entry is compared with the first server.
+                        if (addrCount > 0 && addrCount < 2 && (string.IsNullOrWhiteSpace(config.DNS1) ? config.DNS2 : config.DNS1) != networkAdapter.DNSServers[0])
                             dnsResult = false;
                         if(addrCount>1)
                         {

@@ -45,8 +45,8 @@ namespace Nexus.IPConfiguration.Configurator
         /// <summary>
         /// Expects the twelve tokens from EncodeParams with quotes already removed by the
         /// command-line parser. Slots behind a flag are read only when that flag asks for them, so
-        /// their "#" placeholders are never parsed. bool.Parse accepts the "True"/"False" text that
-        /// string.Format produces.
+        /// their "#" placeholders are never parsed; a "#" DNS slot decodes as blank. bool.Parse accepts
+        /// the "True"/"False" text that string.Format produces.
         /// </summary>
         internal static void DecodeParams(string[] args, out string adapterName, out IPConfig ipConfig, out Nexus.IPConfiguration.Management.Wrappers.DNS dns, out ProxyConfig proxyConfig)
         {
@@ -67,8 +67,8 @@ namespace Nexus.IPConfiguration.Configurator
             dns.ObtainDNSAutomatically = ObtainDNSAutomatically;
             if(!dns.ObtainDNSAutomatically)
             {
-                dns.DNSAddress1 = args[6];
-                dns.DNSAddress2 = args[7];
+                dns.DNSAddress1 = args[6] == "#" ? "" : args[6];
+                dns.DNSAddress2 = args[7] == "#" ? "" : args[7];
             }
 
             bool UseProxy = bool.Parse(args[8]);
@@ -104,7 +104,7 @@ namespace Nexus.IPConfiguration.Configurator
 
         /// <summary>
         /// Same steps as the overload above, but reads straight from a saved profile when no
-        /// relaunch is needed. Blank DNS entries are passed to SetDns as they are, not as "#".
+        /// relaunch is needed. Blank DNS entries are passed to SetDns as they are.
         /// </summary>
         internal static void ChangeConfig(string adapterName, NetworkAdapterConfiguration config)
         {
