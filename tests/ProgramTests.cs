@@ -70,6 +70,19 @@ namespace Nexus.Tests
             return item;
         }
 
+        /// <summary>Starts the program as a user does; whenShown runs once its message loop is idle.</summary>
+        static void RunProgram(Action<MainForm> whenShown)
+        {
+            EventHandler idle = null;
+            idle = (s, e) =>
+            {
+                Application.Idle -= idle;
+                whenShown(Application.OpenForms.OfType<MainForm>().Single());
+            };
+            Application.Idle += idle;
+            Program.Main(new string[0]);
+        }
+
         static bool IsCurrent(MainForm form, string caption, string configName)
         {
             return (bool)typeof(MainForm).GetMethod("CheckIfCurrentConfig", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { caption, configName });
@@ -100,18 +113,13 @@ namespace Nexus.Tests
                 key.DeleteValue("Locale", false);
             bool iconVisible = false;
             string[] menu = null;
-            EventHandler idle = null;
-            idle = (s, e) =>
+
+            RunProgram(form =>
             {
-                Application.Idle -= idle;
-                MainForm form = Application.OpenForms.OfType<MainForm>().Single();
                 iconVisible = Field<NotifyIcon>(form, "notifyIcon1").Visible;
                 menu = OpenMenu(form).Select(i => i.Text).ToArray();
                 Field<ToolStripMenuItem>(form, "zakończToolStripMenuItem").PerformClick();
-            };
-            Application.Idle += idle;
-
-            Program.Main(new string[0]);
+            });
 
             Assert.True(iconVisible);
             Assert.Equal(new[] { "Opcje", "Zakończ" }, menu.Skip(menu.Length - 2));
@@ -174,10 +182,6 @@ namespace Nexus.Tests
                 OpenAdapter(form, Wireless).DropDownItems[0].PerformClick();
 
                 Assert.Contains(Application.OpenForms.Cast<Form>(), f => f.Text == "Network adapter settings has been changed");
-                // Mono's NotifyIcon does not join the form's container, so disposing the form leaves it
-                // and its balloon open, to be closed by a finalizer at exit after the display is gone,
-                // which crashes the runner. Hiding the icon closes the balloon now.
-                Field<NotifyIcon>(form, "notifyIcon1").Visible = false;
             }
         }
 
@@ -245,14 +249,17 @@ namespace Nexus.Tests
         }
 
         [Fact]
-        public void Exit_Zakończ_ClosesTheProgram()
+        public void Exit_Zakończ_EndsTheProgram_AndRemovesTheTrayIcon()
         {
-            MainForm form = new MainForm();
-            form.Show();
+            bool iconDisposed = false;
 
-            Field<ToolStripMenuItem>(form, "zakończToolStripMenuItem").PerformClick();
+            RunProgram(form =>
+            {
+                Field<NotifyIcon>(form, "notifyIcon1").Disposed += (s, e) => iconDisposed = true;
+                Field<ToolStripMenuItem>(form, "zakończToolStripMenuItem").PerformClick();
+            });
 
-            Assert.True(form.IsDisposed);
+            Assert.True(iconDisposed);
         }
 
         [Fact]

@@ -28,6 +28,9 @@ namespace Configurator
         {
             if (disposing && (components != null))
             {
+                // Mono's NotifyIcon(IContainer) does not join the container, so the icon is disposed
+                // here too; a second Dispose does nothing.
+                notifyIcon1.Dispose();
                 components.Dispose();
             }
             base.Dispose(disposing);
