@@ -106,7 +106,7 @@ namespace Nexus.IPConfiguration.Management
                 throw new ArgumentNullException("settingID");
             }
 
-            // Cleared first, so an adapter that has vanished since the last load is not found below.
+            // Cleared first, so the check below throws when the adapter has vanished since the last load.
             adapter = null;
             ManagementClass networkAdapterConfig = new ManagementClass("Win32_NetworkAdapterConfiguration");
             foreach (ManagementObject networkAdapter in networkAdapterConfig.GetInstances())
