@@ -25,7 +25,7 @@ namespace Nexus.Tests
         internal const string Ethernet = "[00000001] Ethernet Adapter";
         internal const string Wireless = "[00000002] Wireless Adapter";
         internal const string WirelessKey = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\{7B2F1C3A-9E4D-4F51-A6C2-3D8E0F1B2A41}";
-        internal const string InternetSettings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
+        const string InternetSettings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
         const string PolishNotice = "Zmiana ustawień karty sieciowej zakończyła się sukcesem";
         static readonly string ProfileFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IP Configurator\\NetworkConfigs.xml");
 
@@ -34,7 +34,7 @@ namespace Nexus.Tests
             return new NetworkAdapterConfiguration { Name = "Dom", IsDHCPEnabled = true, ObtainDNSAutomatically = true };
         }
 
-        internal static NetworkAdapterConfiguration Static()
+        static NetworkAdapterConfiguration Static()
         {
             return new NetworkAdapterConfiguration
             {
@@ -100,10 +100,10 @@ namespace Nexus.Tests
             return Regex.Matches(line, "\"[^\"]*\"|\\S+").Cast<Match>().Select(m => m.Value.Trim('"')).ToArray();
         }
 
-        static string[] WirelessValue(string name)
+        static object WirelessValue(string name)
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(WirelessKey))
-                return key.GetValue(name) as string[];
+                return key.GetValue(name);
         }
 
         [Fact]
@@ -170,10 +170,9 @@ namespace Nexus.Tests
             {
                 OpenAdapter(form, Wireless).DropDownItems[0].PerformClick();
 
-                Assert.Equal(new[] { "203.0.113.50" }, WirelessValue("IPAddress"));
-                Assert.Equal(new[] { "203.0.113.1" }, WirelessValue("DefaultGateway"));
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(WirelessKey))
-                    Assert.Equal("203.0.113.53,203.0.113.54", key.GetValue("NameServer"));
+                Assert.Equal(new[] { "203.0.113.50" }, (string[])WirelessValue("IPAddress"));
+                Assert.Equal(new[] { "203.0.113.1" }, (string[])WirelessValue("DefaultGateway"));
+                Assert.Equal("203.0.113.53,203.0.113.54", WirelessValue("NameServer"));
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(InternetSettings))
                     Assert.Equal("proxy.example:3128", key.GetValue("ProxyServer"));
                 Assert.Contains(Application.OpenForms.Cast<Form>(), f => f.Text == PolishNotice);
@@ -195,7 +194,7 @@ namespace Nexus.Tests
             Program.Main(CommandLine(ConfigChanger.EncodeParams(config, Wireless)));
 
             Assert.Equal(forms, Application.OpenForms.Count);
-            Assert.Equal(new[] { "203.0.113.60" }, WirelessValue("IPAddress"));
+            Assert.Equal(new[] { "203.0.113.60" }, (string[])WirelessValue("IPAddress"));
         }
 
         [Fact]
@@ -206,8 +205,7 @@ namespace Nexus.Tests
 
             Program.Main(CommandLine(ConfigChanger.EncodeParams(config, Wireless)));
 
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(WirelessKey))
-                Assert.Equal("203.0.113.53", key.GetValue("NameServer"));
+            Assert.Equal("203.0.113.53", WirelessValue("NameServer"));
         }
 
         [Fact]

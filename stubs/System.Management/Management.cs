@@ -117,11 +117,12 @@ namespace System.Management
             instance["SettingID"] = settingID;
             using (RegistryKey tcpip = Registry.LocalMachine.OpenSubKey(ManagementObject.Interfaces + settingID))
             {
+                bool dhcp = tcpip != null && (int)tcpip.GetValue("EnableDHCP", 0) == 1;
                 instance["IPEnabled"] = tcpip != null;
-                instance["DHCPEnabled"] = tcpip != null && (int)tcpip.GetValue("EnableDHCP", 0) == 1;
+                instance["DHCPEnabled"] = dhcp;
                 if (tcpip == null)
                     return instance;
-                string prefix = (bool)instance["DHCPEnabled"] ? "Dhcp" : "";
+                string prefix = dhcp ? "Dhcp" : "";
                 instance["IPAddress"] = List(tcpip.GetValue(prefix + "IPAddress"));
                 instance["IPSubnet"] = List(tcpip.GetValue(prefix + "SubnetMask"));
                 instance["DefaultIPGateway"] = List(tcpip.GetValue(prefix + "DefaultGateway"));
