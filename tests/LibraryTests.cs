@@ -115,11 +115,15 @@ namespace Nexus.Tests
         }
 
         [Fact]
-        public void SystemProxy_EnabledFromAProxyConfig_ThenDisabled()
+        public void SystemProxy_EnabledFromAProxyConfig_WithOrWithoutExceptions_ThenDisabled()
         {
             SystemProxyManagement.EnableProxy(new ProxyConfig { ProxyAddress = "proxy.example", Port = 3128, ProxyOverride = "<local>" });
             Assert.True(SystemProxyManagement.IsProxyEnabled);
             Assert.Equal(3128, SystemProxyManagement.GetCurrentProxyConfig().Port);
+
+            SystemProxyManagement.EnableProxy(new ProxyConfig { ProxyAddress = "proxy.example", Port = 8080 });
+            ProxyConfig withoutExceptions = SystemProxyManagement.GetCurrentProxyConfig();
+            Assert.Equal(new object[] { 8080, "" }, new object[] { withoutExceptions.Port, withoutExceptions.ProxyOverride });
 
             SystemProxyManagement.DisableProxy();
             Assert.False(SystemProxyManagement.IsProxyEnabled);
@@ -153,12 +157,17 @@ namespace Nexus.Tests
         }
 
         [Fact]
-        public void GetCurrentProxyConfig_SplitsHostAndPortWithUseProxy_AndIsNullWhenTheProxyIsOff()
+        public void GetCurrentProxyConfig_SplitsHostAndPortWithUseProxy_KeepsAValueWithoutAPortWhole_AndIsNullWhenTheProxyIsOff()
         {
             SystemProxyManagement.EnableProxy("proxy.example", 8080, "<local>");
             ProxyConfig proxy = SystemProxyManagement.GetCurrentProxyConfig();
 
             Assert.Equal(new object[] { true, "proxy.example", 8080, "<local>" }, new object[] { proxy.UseProxy, proxy.ProxyAddress, proxy.Port, proxy.ProxyOverride });
+
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings", true))
+                key.SetValue("ProxyServer", "proxy.example");
+            proxy = SystemProxyManagement.GetCurrentProxyConfig();
+            Assert.Equal(new object[] { true, "proxy.example", 0 }, new object[] { proxy.UseProxy, proxy.ProxyAddress, proxy.Port });
             SystemProxyManagement.DisableProxy();
             Assert.Null(SystemProxyManagement.GetCurrentProxyConfig());
         }

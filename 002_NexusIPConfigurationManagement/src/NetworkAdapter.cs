@@ -78,11 +78,11 @@ namespace Nexus.IPConfiguration.Management
                 // them.
                 string key = string.Format(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\{" + this.SettingID + "}");
 
-                // OpenSubKey returns null when no interface key exists for this SettingID, and
-                // GetValue on it then throws.
+                // OpenSubKey returns null when no interface key exists for this SettingID; that
+                // reads as a missing NameServer value.
                 using(RegistryKey regKey = Registry.LocalMachine.OpenSubKey(key))
                 {
-                    string nameserver = regKey.GetValue("NameServer") as string;
+                    string nameserver = regKey == null ? null : regKey.GetValue("NameServer") as string;
 
                     // A missing, empty or blank NameServer value is read as automatic DNS; any
                     // static server list makes this false.
@@ -106,7 +106,10 @@ namespace Nexus.IPConfiguration.Management
                 throw new ArgumentNullException("settingID");
             }
 
-            // Cleared first, so the check below throws when the adapter has vanished since the last load.
+            // Released and cleared first, so the check below throws when the adapter has vanished
+            // since the last load.
+            if (adapter != null)
+                adapter.Dispose();
             adapter = null;
             ManagementClass networkAdapterConfig = new ManagementClass("Win32_NetworkAdapterConfiguration");
             foreach (ManagementObject networkAdapter in networkAdapterConfig.GetInstances())

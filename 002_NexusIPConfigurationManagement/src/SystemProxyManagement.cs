@@ -22,11 +22,10 @@ namespace Nexus.IPConfiguration.Management
         {
             get
             {
-                // Throws when the ProxyEnable value is missing, because the null cannot be cast to
-                // int.
+                // A missing ProxyEnable value reads as 0, the proxy is off.
                 using (RegistryKey internetSettings = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", false))
                 {
-                    int proxyEnabled = (int)internetSettings.GetValue("ProxyEnable");
+                    int proxyEnabled = (int)internetSettings.GetValue("ProxyEnable", 0);
 
                     return proxyEnabled == 1;
                 }
@@ -52,7 +51,8 @@ namespace Nexus.IPConfiguration.Management
             {
                 // Written as host:port, the same form GetCurrentProxyConfig splits apart again.
                 internetSettings.SetValue("ProxyServer", String.Format("{0}:{1}", proxy, port));
-                internetSettings.SetValue("ProxyOverride", proxyOverride);
+                // No exception list is written as an empty one; SetValue throws on null.
+                internetSettings.SetValue("ProxyOverride", proxyOverride ?? String.Empty);
 
                 // ProxyEnable is set last, so the address and exceptions are already in place when
                 // it is turned on.
@@ -68,7 +68,7 @@ namespace Nexus.IPConfiguration.Management
             using (RegistryKey internetSettings = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true))
             {
                 internetSettings.SetValue("ProxyServer", String.Format("{0}:{1}", proxyConfig.ProxyAddress, proxyConfig.Port));
-                internetSettings.SetValue("ProxyOverride", proxyConfig.ProxyOverride);
+                internetSettings.SetValue("ProxyOverride", proxyConfig.ProxyOverride ?? String.Empty);
 
                 internetSettings.SetValue("ProxyEnable", 1);
             }
@@ -86,19 +86,27 @@ namespace Nexus.IPConfiguration.Management
 
             using (RegistryKey internetSettings = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", false))
             {
-                int proxyEnabled = (int)internetSettings.GetValue("ProxyEnable");
+                int proxyEnabled = (int)internetSettings.GetValue("ProxyEnable", 0);
 
                 if (proxyEnabled == 1)
                 {
                     string proxyConfigString = internetSettings.GetValue("ProxyServer") as string;
 
-                    // Splitting on ':' expects exactly host:port; for example "proxy:8080" gives
-                    // ProxyAddress "proxy" and Port 8080, while a value without a port throws
-                    // IndexOutOfRangeException.
+                    // Splitting on ':' expects host:port; for example "proxy:8080" gives
+                    // ProxyAddress "proxy" and Port 8080. Any other value, such as one without a port
+                    // or a per-protocol list, is returned whole as ProxyAddress with Port 0.
                     string[] serverConfigParams = proxyConfigString.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
 
-                    proxyConfig.Port = int.Parse(serverConfigParams[1]);
-                    proxyConfig.ProxyAddress = serverConfigParams[0];
+                    int port;
+                    if (serverConfigParams.Length == 2 && int.TryParse(serverConfigParams[1], out port))
+                    {
+                        proxyConfig.Port = port;
+                        proxyConfig.ProxyAddress = serverConfigParams[0];
+                    }
+                    else
+                    {
+                        proxyConfig.ProxyAddress = proxyConfigString;
+                    }
                     proxyConfig.ProxyOverride = internetSettings.GetValue("ProxyOverride") as string;
                     proxyConfig.UseProxy = true;
                 }
