@@ -279,6 +279,22 @@ namespace Nexus.Tests
         }
 
         [Fact]
+        public void ProfileFile_ACorruptOneLoadsAsNoProfiles_AndAFailedSaveReturnsFalse()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ProfileFile));
+            File.WriteAllText(ProfileFile, "<ArrayOfNetworkAdapterConfiguration><broken");
+            typeof(NetworkAdapterConfigsManager).GetProperty("Configs", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            NetworkAdapterConfigsManager.ReadConfig();
+            Assert.Empty(NetworkAdapterConfigsManager.Configs);
+
+            File.Delete(ProfileFile);
+            Directory.CreateDirectory(ProfileFile);
+            bool saved = NetworkAdapterConfigsManager.SaveToFile();
+            Directory.Delete(ProfileFile);
+            Assert.False(saved);
+        }
+
+        [Fact]
         public void CheckIfCurrentConfig_SaysNoWhenTheAddressingTheDnsServersOrTheProxyDiffer()
         {
             ConfigChanger.ChangeConfig(Wireless, Static());

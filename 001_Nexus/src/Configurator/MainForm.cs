@@ -258,7 +258,16 @@ namespace Configurator
                 process.EnableRaisingEvents = true;
                 // Exited is raised only because EnableRaisingEvents is set before Start.
                 process.Exited += process_Exited;
-                process.Start();
+                try
+                {
+                    process.Start();
+                }
+                catch (Win32Exception)
+                {
+                    // Thrown when the user declines the elevation prompt: nothing is applied and no
+                    // notice is shown.
+                    process.Dispose();
+                }
             }
             else
             {
@@ -284,6 +293,7 @@ namespace Configurator
         /// </summary>
         void process_Exited(object sender, EventArgs e)
         {
+            (sender as Process).Dispose();
             string regLocale = null;
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\IpConfigurator", true))
             {

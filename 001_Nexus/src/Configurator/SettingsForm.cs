@@ -166,6 +166,16 @@ namespace Configurator
             return true;
         }
 
+        /// <summary>
+        /// Writes the profile file, and says so when that fails: the change then lasts only until
+        /// the program ends.
+        /// </summary>
+        private void SaveProfiles()
+        {
+            if (!NetworkAdapterConfigsManager.SaveToFile())
+                MessageBox.Show("Nie udało się zapisać pliku profili.", this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
         private void profilesListBox_SelectedIndexChanged(object sender, EventArgs e)
         {
             NetworkAdapterConfiguration config = profilesListBox.SelectedItem as NetworkAdapterConfiguration;
@@ -191,7 +201,7 @@ namespace Configurator
             if (!ReadFields(config))
                 return;
             NetworkAdapterConfigsManager.AddNew(config);
-            NetworkAdapterConfigsManager.SaveToFile();
+            SaveProfiles();
             FillProfilesList(config);
         }
 
@@ -200,7 +210,7 @@ namespace Configurator
             NetworkAdapterConfiguration config = profilesListBox.SelectedItem as NetworkAdapterConfiguration;
             if (config == null || !ReadFields(config))
                 return;
-            NetworkAdapterConfigsManager.SaveToFile();
+            SaveProfiles();
             FillProfilesList(config);
         }
 
@@ -210,7 +220,7 @@ namespace Configurator
             if (config == null)
                 return;
             NetworkAdapterConfigsManager.Delete(config);
-            NetworkAdapterConfigsManager.SaveToFile();
+            SaveProfiles();
             FillProfilesList(null);
         }
     }

@@ -43,7 +43,7 @@ namespace Nexus.IPConfiguration.Configurator.NetworkAdapterConfigs
             SaveToFile();
         }
 
-        internal static void SaveToFile()
+        internal static bool SaveToFile()
         {
             FileInfo fileInfo = new FileInfo(filePath);
             string toFile = null;
@@ -59,16 +59,18 @@ namespace Nexus.IPConfiguration.Configurator.NetworkAdapterConfigs
             try
             {
                 // Truncate keeps the existing file but empties it, while CreateNew makes a missing
-                // one. Either way the whole file is rewritten from toFile. Write errors are
-                // swallowed, so the caller is not told when a save fails.
+                // one. Either way the whole file is rewritten from toFile. A write error returns
+                // false, so the caller can tell that the save failed.
                 using (StreamWriter streamWriter = new StreamWriter(new FileStream(filePath, fileInfo.Exists ? FileMode.Truncate : FileMode.CreateNew)))
                 {
                     streamWriter.Write(toFile);
                     streamWriter.Close();
                 }
+                return true;
             }
             catch (Exception)
             {
+                return false;
             }
         }
 
@@ -87,11 +89,13 @@ namespace Nexus.IPConfiguration.Configurator.NetworkAdapterConfigs
                 try
                 {
                     // If deserialization fails, Configs keeps its previous value. On the first
-                    // load that value is null.
+                    // load there is none, so it starts as an empty list.
                     Configs = (List<NetworkAdapterConfiguration>)xmlSerializer.Deserialize(textWriter);
                 }
                 catch (Exception)
                 {
+                    if (Configs == null)
+                        Configs = new List<NetworkAdapterConfiguration>();
                 }
             }
         }
