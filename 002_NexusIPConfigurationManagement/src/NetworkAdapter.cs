@@ -74,8 +74,8 @@ namespace Nexus.IPConfiguration.Management
         {
             get
             {
-                // The braces are added around SettingID here, so SettingID must be passed without
-                // them.
+                // SettingID holds its own braces, as "{GUID}"; string.Format turns the doubled braces
+                // back into single ones.
                 string key = string.Format(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\{" + this.SettingID + "}");
 
                 // OpenSubKey returns null when no interface key exists for this SettingID; that
@@ -378,7 +378,7 @@ namespace Nexus.IPConfiguration.Management
         /// </summary>
         public static NetworkAdapter CreateFromSettingID(string settingID, bool ipOnly = true)
         {
-            string na = String.Empty;
+            string caption = String.Empty;
 
             if (String.IsNullOrWhiteSpace(settingID))
             {
@@ -398,21 +398,21 @@ namespace Nexus.IPConfiguration.Management
                         }
                     }
 
-                    na = networkAdapter["Caption"] as string;
+                    caption = networkAdapter["Caption"] as string;
 
                     break;
                 }
             }
 
             // A match whose Caption is null or blank is treated the same as no match.
-            if (String.IsNullOrWhiteSpace(na))
+            if (String.IsNullOrWhiteSpace(caption))
             {
                 throw new ArgumentException("Cannot find network adapter with given settingID");
             }
 
             networkAdapterConfig.Dispose();
 
-            return new NetworkAdapter(na, ipOnly);
+            return new NetworkAdapter(caption, ipOnly);
         }
 
         #endregion

@@ -1,4 +1,3 @@
-using System.Net.NetworkInformation;
 using System.Collections.Generic;
 using System.Management;
 using Nexus.IPConfiguration.Management.Wrappers;
@@ -16,9 +15,7 @@ namespace Nexus.IPConfiguration.Management
             List<string> captions = new List<string>();
 
             ManagementClass networkAdapterConfig = new ManagementClass("Win32_NetworkAdapterConfiguration");
-            var adapters = networkAdapterConfig.GetInstances();
-
-            foreach (ManagementBaseObject networkAdapter in adapters)
+            foreach (ManagementBaseObject networkAdapter in networkAdapterConfig.GetInstances())
             {
                 // With ipOnly false every adapter is included, whether or not IP is enabled.
                 if ((bool)networkAdapter["ipEnabled"] || !ipOnly)

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Xml.Serialization;
-using System.Xml.Schema;
 
 namespace Nexus.IPConfiguration.Management.Wrappers
 {
