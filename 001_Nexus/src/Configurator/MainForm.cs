@@ -1,6 +1,7 @@
 using Nexus.IPConfiguration.Configurator;
 using Nexus.IPConfiguration.Configurator.NetworkAdapterConfigs;
 using Nexus.IPConfiguration.Management;
+using Nexus.IPConfiguration.Management.Wrappers;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -211,7 +212,7 @@ namespace Configurator
                 proxyResult = true;
                 if(config.UseProxy)
                 {
-                    Nexus.IPConfiguration.Management.Wrappers.ProxyConfig proxyConfig = SystemProxyManagement.GetCurrentProxyConfig();
+                    ProxyConfig proxyConfig = SystemProxyManagement.GetCurrentProxyConfig();
                     if (config.ProxyAddress != proxyConfig.ProxyAddress)
                         proxyResult = false;
                     if (config.ProxyOverride != proxyConfig.ProxyOverride)
@@ -315,8 +316,8 @@ namespace Configurator
             if (os.Platform != PlatformID.Win32NT)
                 return false;
 
-            Version vs = os.Version;
-            return vs.Major >= 6;
+            Version version = os.Version;
+            return version.Major >= 6;
         }
 
         private void zakończToolStripMenuItem_Click(object sender, EventArgs e)

@@ -48,13 +48,12 @@ namespace Nexus.IPConfiguration.Configurator
         /// their "#" placeholders are never parsed; a "#" DNS slot decodes as blank. bool.Parse accepts
         /// the "True"/"False" text that string.Format produces.
         /// </summary>
-        internal static void DecodeParams(string[] args, out string adapterName, out IPConfig ipConfig, out Nexus.IPConfiguration.Management.Wrappers.DNS dns, out ProxyConfig proxyConfig)
+        internal static void DecodeParams(string[] args, out string adapterName, out IPConfig ipConfig, out DNS dns, out ProxyConfig proxyConfig)
         {
             adapterName = args[0];
 
-            bool IsDHCPEnabled = bool.Parse(args[1]);
             ipConfig = new IPConfig();
-            ipConfig.IsDHCPEnabled = IsDHCPEnabled;
+            ipConfig.IsDHCPEnabled = bool.Parse(args[1]);
             if (!ipConfig.IsDHCPEnabled)
             {
                 ipConfig.IPAddress = args[2];
@@ -62,18 +61,16 @@ namespace Nexus.IPConfiguration.Configurator
                 ipConfig.DefaultGateway = args[4];
             }
 
-            bool ObtainDNSAutomatically = bool.Parse(args[5]);
-            dns = new Nexus.IPConfiguration.Management.Wrappers.DNS();
-            dns.ObtainDNSAutomatically = ObtainDNSAutomatically;
+            dns = new DNS();
+            dns.ObtainDNSAutomatically = bool.Parse(args[5]);
             if(!dns.ObtainDNSAutomatically)
             {
                 dns.DNSAddress1 = args[6] == "#" ? "" : args[6];
                 dns.DNSAddress2 = args[7] == "#" ? "" : args[7];
             }
 
-            bool UseProxy = bool.Parse(args[8]);
             proxyConfig = new ProxyConfig();
-            proxyConfig.UseProxy = UseProxy;
+            proxyConfig.UseProxy = bool.Parse(args[8]);
             if(proxyConfig.UseProxy)
             {
                 proxyConfig.ProxyAddress = args[9];
@@ -83,11 +80,11 @@ namespace Nexus.IPConfiguration.Configurator
             }
         }
 
-        internal static void ChangeConfig(string adapterName, IPConfig ipConfig, Nexus.IPConfiguration.Management.Wrappers.DNS dns, ProxyConfig proxyConfig)
+        internal static void ChangeConfig(string adapterName, IPConfig ipConfig, DNS dns, ProxyConfig proxyConfig)
         {
             // Settings are applied in order: DNS, then address, then proxy. A failure partway
             // through leaves the earlier steps applied.
-            Nexus.IPConfiguration.Management.NetworkAdapter networkAdapter = factory.GetNetworkAdapter(adapterName, false, true);
+            NetworkAdapter networkAdapter = factory.GetNetworkAdapter(adapterName, false, true);
             if (dns.ObtainDNSAutomatically)
                 networkAdapter.EnableAutoDNS();
             else

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Xml.Serialization;
-using Nexus.IPConfiguration.Configurator.Properties;
 
 namespace Nexus.IPConfiguration.Configurator.NetworkAdapterConfigs
 {
@@ -20,9 +19,9 @@ namespace Nexus.IPConfiguration.Configurator.NetworkAdapterConfigs
 
         static NetworkAdapterConfigsManager()
         {
-            string appapthdata = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             string configPath = "IP Configurator\\NetworkConfigs.xml";
-            filePath = System.IO.Path.Combine(appapthdata, configPath);
+            filePath = Path.Combine(appDataPath, configPath);
             // A file that exists but cannot be read or deserialized is neither recreated nor
             // overwritten here.
             if (CheckConfigFileExistance())
@@ -84,13 +83,13 @@ namespace Nexus.IPConfiguration.Configurator.NetworkAdapterConfigs
                 streamReader.Close();
             }
             var xmlSerializer = new XmlSerializer(typeof(List<NetworkAdapterConfiguration>));
-            using (var textWriter = new StringReader(fromFile))
+            using (var textReader = new StringReader(fromFile))
             {
                 try
                 {
                     // If deserialization fails, Configs keeps its previous value. On the first
                     // load there is none, so it starts as an empty list.
-                    Configs = (List<NetworkAdapterConfiguration>)xmlSerializer.Deserialize(textWriter);
+                    Configs = (List<NetworkAdapterConfiguration>)xmlSerializer.Deserialize(textReader);
                 }
                 catch (Exception)
                 {
